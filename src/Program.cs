@@ -13,7 +13,7 @@ namespace GM.Sprite
         /// </summary>
         private static List<KeyValuePair<string, bool>> m_nameSettingPairings = new List<KeyValuePair<string, bool>>();
         /// <summary>
-        /// Full paths of sprite files in which at least one top-level layer changed visibility.
+        /// Full paths of sprite files in which at least one top-level layer or folder child changed visibility.
         /// </summary>
         private static List<string> m_toggledSprites = new List<string>();
 
@@ -193,7 +193,14 @@ namespace GM.Sprite
                                     if (regex.IsMatch(subLayer.Name))
                                     {
                                         // This layer is a match, toggle its settings
-                                        subLayer.Visible = nameSettingPair.Value;
+                                        if (subLayer.Visible != nameSettingPair.Value)
+                                        {
+                                            subLayer.Visible = nameSettingPair.Value;
+                                            if (!m_toggledSprites.Contains(file))
+                                            {
+                                                m_toggledSprites.Add(file);
+                                            }
+                                        }
                                     }
                                 }
                             }
