@@ -96,9 +96,10 @@ namespace GM.Sprite.Tests
         [Fact]
         public void PairsEndAtTheFirstValueOtherThanOnOrOff()
         {
-            Run("arm=off hat=maybe hat=off");
+            Run("hat=maybe hat=off");
 
-            Assert.Equal(new Rgba32(255, 0, 0), Row(Player, Frame1)[0]);
+            string json = File.ReadAllText(Path.Combine(Player, "spr_player.yy"));
+            Assert.Matches("\"name\": \"hat\",\\s+\"opacity\": 100,\\s+\"visible\": true", json);
         }
 
         [Fact]
